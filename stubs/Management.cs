@@ -84,13 +84,10 @@ namespace System.Management
             this.options = options;
         }
 
-        public void Connect()
-        {
-            Open();
-        }
+        // The namespace's MOF file, once Connect has checked the server, the account and the namespace.
+        internal string File { get; private set; }
 
-        // Checks the server, the account and the namespace, and returns the namespace's MOF file.
-        internal string Open()
+        public void Connect()
         {
             string[] parts = path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
             bool remote = path.StartsWith(@"\\");
@@ -104,17 +101,17 @@ namespace System.Management
                 throw new UnauthorizedAccessException("Access is denied.");
             }
             string file = Path.Combine(new[] { server }.Concat(parts.Skip(remote ? 1 : 0)).ToArray()) + ".mof";
-            if (!File.Exists(file))
+            if (!IO.File.Exists(file))
             {
                 throw new ManagementException(ManagementStatus.InvalidNamespace, "Invalid namespace", "Connect", path);
             }
-            return file;
+            File = file;
         }
 
         private bool HasAccount(string accounts)
         {
             string domain = Regex.Replace(options.Authority ?? "", "^ntlmdomain:", "", RegexOptions.IgnoreCase);
-            return File.Exists(accounts) && File.ReadLines(accounts).Select(line => line.Trim().Split(' ')).Any(account =>
+            return IO.File.Exists(accounts) && IO.File.ReadLines(accounts).Select(line => line.Trim().Split(' ')).Any(account =>
             {
                 int backslash = account[0].IndexOf('\\');
                 return ManagementObjectSearcher.Same(backslash < 0 ? "" : account[0].Substring(0, backslash), domain)
@@ -154,13 +151,16 @@ namespace System.Management
         // The instances of the query's class that meet its WHERE, with the selected properties.
         public ManagementObject[] Get()
         {
-            string file = scope.Open();
+            if (scope.File == null)
+            {
+                scope.Connect();
+            }
             Match wql = Wql.Match(query.QueryString);
             if (!wql.Success)
             {
                 throw new ManagementException(ManagementStatus.InvalidQuery, "Invalid query", "ExecQuery", query.QueryString);
             }
-            Match[] instances = Instance.Matches(File.ReadAllText(file)).Cast<Match>()
+            Match[] instances = Instance.Matches(File.ReadAllText(scope.File)).Cast<Match>()
                 .Where(instance => Same(instance.Groups[1].Value, wql.Groups["class"].Value)).ToArray();
             if (instances.Length == 0)
             {
