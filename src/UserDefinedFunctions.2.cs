@@ -33,13 +33,13 @@ public partial class UserDefinedFunctions
                     // the MOF block.
                     for (int i = 0; i < detial.Length-1; i++)
                     {
-                        // Only lines containing '=' are property assignments. Text after a second
-                        // '=' is dropped, so values that contain '=' are cut short.
+                        // Only lines containing '=' are property assignments; a value keeps any '='
+                        // and ';' in it.
                         if (detial[i].Split(new char[] { '=' }).Length > 1)
                         {
-                            string[] keyValue = detial[i].Split(new char[] { '=' });
+                            string[] keyValue = detial[i].Split(new char[] { '=' }, 2);
                             keyValue[1] = keyValue[1].Replace("\"", "");
-                            keyValue[1] = keyValue[1].Replace(';', ' ');
+                            keyValue[1] = keyValue[1].Trim().TrimEnd(';');
                             keyValue[0] = keyValue[0].Replace("\"", "");
                             keyValue[0] = keyValue[0].Replace(";", "");
                             keyValue[0] = keyValue[0].Replace(" ", "");

@@ -19,6 +19,7 @@ public partial class UserDefinedFunctions
         ConnectionOptions Connect_Options = new ConnectionOptions();
         if (username == null)
         {
+            if (SqlContext.WindowsIdentity == null) { return NoWindowsIdentity(); }
             // Impersonation runs before the connection is made so the remote machine sees the
             // caller's identity, and it is undone only after the result is built.
             impersonationContext = SqlContext.WindowsIdentity.Impersonate();
@@ -59,6 +60,7 @@ public partial class UserDefinedFunctions
         // domain.
         if (username == null)
         {
+            if (SqlContext.WindowsIdentity == null) { return NoWindowsIdentity(); }
             impersonationContext = SqlContext.WindowsIdentity.Impersonate();
             Connect_Options.EnablePrivileges = true;
             Connect_Options.Impersonation = ImpersonationLevel.Impersonate;
@@ -92,5 +94,13 @@ public partial class UserDefinedFunctions
             if (impersonationContext != null) { impersonationContext.Undo(); }
             return SqlXML;
         }
+    }
+
+    // A SQL Server login has no Windows identity to impersonate: nothing is queried.
+    private static SqlXml NoWindowsIdentity()
+    {
+        XmlDocument doc = new XmlDocument();
+        doc.LoadXml("<WMI><ErrorMessage>No Windows identity to impersonate.</ErrorMessage></WMI>");
+        return new SqlXml(new XmlNodeReader(doc));
     }
 }

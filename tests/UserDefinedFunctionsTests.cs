@@ -25,8 +25,8 @@ public class UserDefinedFunctionsTests
     {
         Assert.Equal(new[] { "Spooler|Running", "W32Time|Stopped" },
             Rows(UserDefinedFunctions.GetWMI(Cimv2, @"CORP\jsmith", "Summer2026", "SELECT Name, State FROM Win32_Service"), "Name", "State"));
-        Assert.Equal(new[] { "Microsoft Windows Server 2019 Standard|87" },
-            Rows(UserDefinedFunctions.GetWMI(Cimv2, "wmiuser", "Winter2026", "SELECT * FROM Win32_OperatingSystem"), "Caption", "NumberOfProcesses"));
+        Assert.Equal(new[] { "Microsoft Windows Server 2019 Standard|87|Print server; site=B2" },
+            Rows(UserDefinedFunctions.GetWMI(Cimv2, "wmiuser", "Winter2026", "SELECT * FROM Win32_OperatingSystem"), "Caption", "NumberOfProcesses", "Description"));
     }
 
     [Fact]
@@ -35,6 +35,17 @@ public class UserDefinedFunctionsTests
         Assert.Equal(new[] { "Windows Time|Manual" },
             Rows(UserDefinedFunctions.GetWMIAuthority(Cimv2, "ntlmdomain:CORP", "jsmith", "Summer2026",
                 "SELECT * FROM Win32_Service WHERE Name = 'W32Time'"), "DisplayName", "StartMode"));
+    }
+
+    [Fact]
+    public void NullUsername_WithoutWindowsIdentity_ComesBackAsError()
+    {
+        // Here, as for a SQL Server login, SqlContext.WindowsIdentity is null.
+        foreach (SqlXml result in new[] { UserDefinedFunctions.GetWMI(Cimv2, null, null, "SELECT * FROM Win32_Service"),
+            UserDefinedFunctions.GetWMIAuthority(Cimv2, null, null, null, "SELECT * FROM Win32_Service") })
+        {
+            Assert.Equal("No Windows identity to impersonate.", XElement.Parse(result.Value).Element("ErrorMessage").Value);
+        }
     }
 
     [Theory]
