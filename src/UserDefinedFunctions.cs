@@ -14,7 +14,6 @@ public partial class UserDefinedFunctions
     public static SqlXml GetWMIAuthority(string servername, string Authority, string username, string password, string queryString)
     {
         XmlDocument wmiXML = new XmlDocument();
-        string scopeStr = servername;
         System.Security.Principal.WindowsImpersonationContext impersonationContext = null;
         ConnectionOptions Connect_Options = new ConnectionOptions();
         if (username == null)
@@ -36,7 +35,7 @@ public partial class UserDefinedFunctions
 
         // Errors come back inside the returned XML rather than as exceptions, so the impersonation
         // is still undone when the query fails.
-        wmiXML = XMI(scopeStr, queryString, Connect_Options);
+        wmiXML = XMI(servername, queryString, Connect_Options);
         XmlNodeReader xreader = new XmlNodeReader(wmiXML);
         using (xreader)
         {
@@ -53,7 +52,6 @@ public partial class UserDefinedFunctions
     public static SqlXml GetWMI(string servername, string username, string password, string queryString)
     {
         XmlDocument wmiXML = new XmlDocument();
-        string scopeStr = servername;
         System.Security.Principal.WindowsImpersonationContext impersonationContext = null;
         ConnectionOptions Connect_Options = new ConnectionOptions();
         // Null username means impersonation; a given username is split on backslash to find the
@@ -70,10 +68,10 @@ public partial class UserDefinedFunctions
             string[] saperate = new string[] { "\\" };
             // For example "CORP\jsmith" becomes the authority "ntlmdomain:CORP" and the username
             // "jsmith"; a name without a backslash is passed unchanged and no authority is set.
-            if (username.ToString().Split(saperate, StringSplitOptions.RemoveEmptyEntries).Length > 1) // SQL幫定義好分隔方式是 Domain\Username
+            if (username.Split(saperate, StringSplitOptions.RemoveEmptyEntries).Length > 1) // SQL幫定義好分隔方式是 Domain\Username
             { 
-                string NTLMDomain = "ntlmdomain:" + username.ToString().Split(saperate, StringSplitOptions.RemoveEmptyEntries)[0].ToString();
-                username = username.ToString().Split(saperate, StringSplitOptions.RemoveEmptyEntries)[1].ToString();
+                string NTLMDomain = "ntlmdomain:" + username.Split(saperate, StringSplitOptions.RemoveEmptyEntries)[0];
+                username = username.Split(saperate, StringSplitOptions.RemoveEmptyEntries)[1];
 
                 Connect_Options.Authority = NTLMDomain;
 
@@ -85,7 +83,7 @@ public partial class UserDefinedFunctions
             Connect_Options.Password = password;
         }
 
-        wmiXML = XMI(scopeStr, queryString, Connect_Options);
+        wmiXML = XMI(servername, queryString, Connect_Options);
         XmlNodeReader xreader = new XmlNodeReader(wmiXML);
         using (xreader)
         {
