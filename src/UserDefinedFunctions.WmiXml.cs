@@ -27,17 +27,17 @@ public partial class UserDefinedFunctions
                     XmlElement data = doc.CreateElement("Data");
                     // The MOF text is split on newline and tab so each property assignment ends up
                     // on its own entry.
-                    string[] detialT = new string[] { "\n","\t"};
-                    string[] detial = queryObj.GetText(TextFormat.Mof).Split(detialT, StringSplitOptions.RemoveEmptyEntries);
+                    string[] mofSeparators = new string[] { "\n","\t"};
+                    string[] mofLines = queryObj.GetText(TextFormat.Mof).Split(mofSeparators, StringSplitOptions.RemoveEmptyEntries);
                     // The last entry is skipped, since it is expected to be the closing brace of
                     // the MOF block.
-                    for (int i = 0; i < detial.Length-1; i++)
+                    for (int i = 0; i < mofLines.Length-1; i++)
                     {
                         // Only lines containing '=' are property assignments; a value keeps any '='
                         // and ';' in it.
-                        if (detial[i].Split(new char[] { '=' }).Length > 1)
+                        if (mofLines[i].Split(new char[] { '=' }).Length > 1)
                         {
-                            string[] keyValue = detial[i].Split(new char[] { '=' }, 2);
+                            string[] keyValue = mofLines[i].Split(new char[] { '=' }, 2);
                             keyValue[1] = keyValue[1].Replace("\"", "");
                             keyValue[1] = keyValue[1].Trim().TrimEnd(';');
                             keyValue[0] = keyValue[0].Replace("\"", "");

@@ -65,13 +65,13 @@ public partial class UserDefinedFunctions
         }
         else
         {
-            string[] saperate = new string[] { "\\" };
+            string[] separator = new string[] { "\\" };
             // For example "CORP\jsmith" becomes the authority "ntlmdomain:CORP" and the username
             // "jsmith"; a name without a backslash is passed unchanged and no authority is set.
-            if (username.Split(saperate, StringSplitOptions.RemoveEmptyEntries).Length > 1) // SQL幫定義好分隔方式是 Domain\Username
+            if (username.Split(separator, StringSplitOptions.RemoveEmptyEntries).Length > 1) // SQL幫定義好分隔方式是 Domain\Username
             { 
-                string NTLMDomain = "ntlmdomain:" + username.Split(saperate, StringSplitOptions.RemoveEmptyEntries)[0];
-                username = username.Split(saperate, StringSplitOptions.RemoveEmptyEntries)[1];
+                string NTLMDomain = "ntlmdomain:" + username.Split(separator, StringSplitOptions.RemoveEmptyEntries)[0];
+                username = username.Split(separator, StringSplitOptions.RemoveEmptyEntries)[1];
 
                 Connect_Options.Authority = NTLMDomain;
 
